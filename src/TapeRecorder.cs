@@ -10,11 +10,9 @@ using ZXMAK2.Entities;
 using ZXMAK2.Interfaces;
 using ZXMAK2.Engine;
 using ZXMAK2.Serializers;
-using ZXMAK2.Host.Interfaces;
 using ZXMAK2.Engine.Interfaces;
 using ZXMAK2.Engine.Z80;
 using ZXMAK2.Serializers.TapeSerializers;
-using ZXMAK2.Serializers.SnapshotSerializers;
 using ZXMAK2.Hardware.General;
 
 namespace TapeRecorderPlugin
@@ -144,7 +142,7 @@ namespace TapeRecorderPlugin
                     if (pilot_count > 1000)
                         status = Tape_Status.ReadyForSync2;
                 }
-                else if (delta > SYNC2_TSTATE * 0.95 && delta < SYNC2_TSTATE * 1.05)
+                else if (status == Tape_Status.ReadyForSync2 && delta > SYNC2_TSTATE * 0.95 && delta < SYNC2_TSTATE * 1.05)
                 {
                     status = Tape_Status.ReadyForData;
                     received_bits_count = 0;
