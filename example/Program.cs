@@ -25,10 +25,11 @@ namespace TapeRecorderExample
             bus.Init();
 
             byte[] tap = File.ReadAllBytes(args[0]);
-            for (int i = 0; i + 2 < tap.Length; i += 2 + (tap[i] | tap[i + 1] << 8))
+            for (int i = 0; i + 2 < tap.Length; )
             {
                 var block = new byte[tap[i] | tap[i + 1] << 8];
                 Array.Copy(tap, i + 2, block, 0, block.Length);
+                i += 2 + block.Length;
                 Save(bus, 0xFE, block, block[0] < 4 ? 8064 : 3220, 1000);
             }
             bus.LoadManager.SaveFileName(args[1]);
