@@ -99,6 +99,7 @@ namespace TapeRecorderTests
         [Fact]
         public void SyncAfterPilotOf1000PulsesStartsNoBlock()
         {
+            // On a new machine all 1000 pilot pulses count, the first measured from T-state -1.
             var tape = new TapeDevice();
             Program.Save(Machine(tape), 0xFE, Data, 1000, 1000);
             Assert.Empty(tape.Blocks);
