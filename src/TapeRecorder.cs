@@ -121,8 +121,8 @@ namespace TapeRecorderPlugin
         private void writePortFE(ushort addr, byte value, ref bool iorqge)
         {
 
-            // Only bit 2 of the written value (0x04) is taken as the cassette output level.
-            byte tape_bit = ((value & 0x04) == 0x04) ? (byte)0x01 : (byte)0x00;
+            // Only bit 3 of the written value (0x08) is taken as the cassette output level.
+            byte tape_bit = ((value & 0x08) == 0x08) ? (byte)0x01 : (byte)0x00;
 
             if (tape_bit != last_tape_bit)
             {
@@ -151,8 +151,8 @@ namespace TapeRecorderPlugin
                 }
                 else if (status == Tape_Status.ReadyForData)
                 {
-                    // After an unknown pulse width the state goes back to waiting for pilot, yet a
-                    // 0 bit is still shifted in below when the level is high.
+                    // After an unknown pulse width the state goes back to waiting for pilot and no
+                    // bit is shifted in.
                     byte bit = 0;
                     if (delta > ONE_TSTATE * 0.95 && delta < ONE_TSTATE * 1.05)
                         bit = 1;
@@ -166,7 +166,7 @@ namespace TapeRecorderPlugin
 
                     // A bit is stored only on edges to level 1, so each bit is read once although
                     // its two half-periods both match.
-                    if (tape_bit==0x01)
+                    if (tape_bit==0x01 && status == Tape_Status.ReadyForData)
                     {
                         received_bits_count++;
                         // Bits arrive most significant first; after 8 of them the byte is stored
