@@ -38,16 +38,16 @@ namespace TapeRecorderExample
             return 0;
         }
 
-        // Writes the port as a SAVE does: at each period's start the level flips (bits 2 and 3 together by
-        // default, as the ROM does), then the period passes on the CPU.
-        public static void Save(BusManager bus, ushort port, byte[] block, int pilotCount, int pauseMs, byte toggle = 0x0F)
+        // Writes the port as the ROM's SAVE does: at each period's start the level flips (bits 2 and 3
+        // together), then the period passes on the CPU.
+        public static void Save(BusManager bus, ushort port, byte[] block, int pilotCount, int pauseMs)
         {
             byte value = 0x02;
             foreach (int period in TapSerializer.getBlockPeriods(block, 0, block.Length, 2168, 667, 735, 855, 1710, pilotCount, pauseMs, 8))
             {
                 bus.WriteIo(port, value);
                 bus.ExecCycles(period);
-                value ^= toggle;
+                value ^= 0x0F;
             }
         }
     }

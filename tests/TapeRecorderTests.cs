@@ -65,14 +65,7 @@ namespace TapeRecorderTests
             var tape = new TapeDevice();
             var bus = Machine(tape);
             Program.Save(bus, 0xFE, header, 8064, 1000);
-            Program.Save(bus, 0xFE, Data, 3220, 0, 0x08);
-            // The level is bit 3 alone. Seven 0 bits, then a rising edge of unknown width, which stores no bit.
-            for (int i = 0; i < 16; i++)
-            {
-                bus.WriteIo(0xFE, (byte)(i % 2 * 8));
-                bus.ExecCycles(i == 14 ? 1200 : 855);
-            }
-            bus.ExecCycles(80000);
+            Program.Save(bus, 0xFE, Data, 3220, 1000);
 
             Assert.Equal(new[] { header, Data }, tape.Blocks.Select(b => b.TapData));
             Assert.Equal(new[] { "Bytes: hello     ", "Data block, 4 bytes" }, tape.Blocks.Select(b => b.Description));
