@@ -65,12 +65,12 @@ namespace TapeRecorderPlugin
                 // Reaches private fields by name through reflection to drop the built-in TAP
                 // format, so the serializer added below is the one registered for TAP.
                 fiv = typeof(BusManager).GetField("m_loadManager", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.GetField);
-                var loadManager = (ZXMAK2.Serializers.LoadManager)fiv.GetValue(bmgr);
+                var loadManager = (LoadManager)fiv.GetValue(bmgr);
                 fiv = typeof(SerializeManager).GetField("_formats", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.GetField);
                 var _formats = (Dictionary<string, FormatSerializer>)fiv.GetValue(loadManager);
                 if (_formats.ContainsKey("TAP"))
                     _formats.Remove("TAP");
-                bmgr.AddSerializer(new TapWriteSerializer(m_tapeDevice)); ;
+                bmgr.AddSerializer(new TapWriteSerializer(m_tapeDevice));
             }
             else
             {
@@ -94,15 +94,15 @@ namespace TapeRecorderPlugin
             // periods, anything else 3220, so a header and its data block keep their own pilot
             // lengths on playback.
             List<int> pe = TapSerializer.getBlockPeriods(data.ToArray(), 0, data.Count, PILOT_TSTATE, SYNC1_TSTATE, SYNC2_TSTATE
-                , ZERO_TSTATE, ONE_TSTATE, data[0] < 4 ? 8063 + 1 : 3220, 1000, 8);
+                , ZERO_TSTATE, ONE_TSTATE, data[0] < 4 ? 8064 : 3220, 1000, 8);
 
-            m_tapeDevice.Blocks.Add((new TapeBlock()
+            m_tapeDevice.Blocks.Add(new TapeBlock()
             {
                 Periods = pe,
                 Description = TapSerializer.getBlockDescription(data.ToArray(), 0, data.Count),
                 TapData = data.ToArray(),
                 TzxId = -1
-            }));
+            });
 
             // Clearing here and resetting the timestamp to -1 keeps one save from being added
             // twice on later cycles.
@@ -129,7 +129,7 @@ namespace TapeRecorderPlugin
 
                 // Timing is measured between level changes; the first edge measures from -1, which
                 // falls in no window and resets the state.
-                long delta = (m_cpu.Tact - last_tstate);
+                long delta = m_cpu.Tact - last_tstate;
 
                 // Every pulse is matched with a 5% tolerance, e.g. a pilot counts from 2060 to
                 // 2276 T-states.
@@ -201,7 +201,7 @@ namespace TapeRecorderPlugin
     }
 
 
-    public class TapWriteSerializer : ZXMAK2.Serializers.TapeSerializers.TapSerializer
+    public class TapWriteSerializer : TapSerializer
     {
 
         private ITapeDevice _tape;
