@@ -61,15 +61,15 @@ namespace TapeRecorderPlugin
                 bmgr.SubscribePreCycle(this.busPreCycle);
 
                 // replace TAP serializer
-                FieldInfo fiv;
+                FieldInfo field;
                 // Reaches private fields by name through reflection to drop the built-in TAP
                 // format, so the serializer added below is the one registered for TAP.
-                fiv = typeof(BusManager).GetField("m_loadManager", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.GetField);
-                var loadManager = (LoadManager)fiv.GetValue(bmgr);
-                fiv = typeof(SerializeManager).GetField("_formats", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.GetField);
-                var _formats = (Dictionary<string, FormatSerializer>)fiv.GetValue(loadManager);
-                if (_formats.ContainsKey("TAP"))
-                    _formats.Remove("TAP");
+                field = typeof(BusManager).GetField("m_loadManager", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.GetField);
+                var loadManager = (LoadManager)field.GetValue(bmgr);
+                field = typeof(SerializeManager).GetField("_formats", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.GetField);
+                var formats = (Dictionary<string, FormatSerializer>)field.GetValue(loadManager);
+                if (formats.ContainsKey("TAP"))
+                    formats.Remove("TAP");
                 bmgr.AddSerializer(new TapWriteSerializer(m_tapeDevice));
             }
             else
@@ -93,12 +93,12 @@ namespace TapeRecorderPlugin
             // data[0] is the block's flag byte; values below 4 get the longer pilot of 8064
             // periods, anything else 3220, so a header and its data block keep their own pilot
             // lengths on playback.
-            List<int> pe = TapSerializer.getBlockPeriods(data.ToArray(), 0, data.Count, PILOT_TSTATE, SYNC1_TSTATE, SYNC2_TSTATE
+            List<int> periods = TapSerializer.getBlockPeriods(data.ToArray(), 0, data.Count, PILOT_TSTATE, SYNC1_TSTATE, SYNC2_TSTATE
                 , ZERO_TSTATE, ONE_TSTATE, data[0] < 4 ? 8064 : 3220, 1000, 8);
 
             m_tapeDevice.Blocks.Add(new TapeBlock()
             {
-                Periods = pe,
+                Periods = periods,
                 Description = TapSerializer.getBlockDescription(data.ToArray(), 0, data.Count),
                 TapData = data.ToArray(),
                 TzxId = -1
@@ -226,12 +226,12 @@ namespace TapeRecorderPlugin
         /// </summary>
         public override void Serialize(Stream stream)
         {
-            foreach (TapeBlock tb in _tape.Blocks)
+            foreach (TapeBlock block in _tape.Blocks)
             {
-                int n = tb.TapData.Length;
+                int n = block.TapData.Length;
                 stream.WriteByte((byte)(n % 256));
                 stream.WriteByte((byte)(n / 256));
-                stream.Write(tb.TapData, 0, n);
+                stream.Write(block.TapData, 0, n);
             }
         }
 
